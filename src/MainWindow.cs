@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SybeTor.Localizacao;
+using FmKits.Localizacao;
 using KitConverter.Services;
 using KitConverter.Views;
 

@@ -12,7 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using SybeTor.Localizacao;
+using FmKits.Localizacao;
 using KitConverter.Services;
 using Microsoft.Win32;
 

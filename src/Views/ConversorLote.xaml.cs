@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using FmKits;
+using Localizacao = FmKits.Localizacao;
 using KitConverter.Services;
 using Microsoft.Win32;
 

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Media;
-using FmKits;
+using Localizacao = FmKits.Localizacao;
 using KitConverter.Services;
 
 namespace KitConverter.Views;
