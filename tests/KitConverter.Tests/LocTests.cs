@@ -41,6 +41,6 @@ public class LocTests
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"Loc\.T\((?:[^""();]*\? )?""([a-zA-Z0-9.]+)""(?: : ""([a-zA-Z0-9.]+)"")?"))
             .SelectMany(m => new[] { m.Groups[1].Value, m.Groups[2].Value }).Where(c => c != "").Distinct().ToList();
         Assert.True(chaves.Count > 80);
-        Assert.Empty(chaves.Where(c => Loc.T(c, 0, 0, 0) == c));
+        Assert.DoesNotContain(chaves, c => Loc.T(c, 0, 0, 0) == c);
     }
 }
