@@ -33,7 +33,8 @@ public class FtexTests
 
     static string Arquivo(byte[] d, string nome)
     {
-        var p = Path.Combine(Path.GetTempPath(), "kc-ftex-" + Guid.NewGuid().ToString("N") + nome);
+        // na pasta temporária dos testes (Inicio.cs), apagada no fim da execução
+        var p = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "kc-ftex-" + Guid.NewGuid().ToString("N") + nome);
         File.WriteAllBytes(p, d);
         return p;
     }
