@@ -87,6 +87,9 @@ public partial class ConversorIndividual : UserControl
             _assinatura = nova;
             MostrarAssinatura();
         }
+        // The banner option or image may have changed in the batch tab: the kit shown and saved is
+        // converted again with them.
+        if (_pes != null) _ = ConverterAsync();
     }
 
     /// <summary>Origem e destino trocaram: títulos e nova conversão.</summary>
@@ -341,6 +344,9 @@ public partial class ConversorIndividual : UserControl
         // Without a converted kit there is nothing to redraw; the choice is just stored in _gola
         // and used by the next conversion.
         if (!converter || _resultado is null) return;
+        // A conversion still running read its options before this choice: a new one takes the
+        // collar, since swapping it on the stale result would be overwritten by the running one.
+        if (Ocupado.Visibility == Visibility.Visible) { _ = ConverterAsync(); return; }
 
         // Only the collar is swapped on the existing result, so changing the collar does not rerun
         // the whole conversion.

@@ -80,7 +80,7 @@ public partial class ConversorLote : UserControl
 		Config.Salvar();
 		// Every line not marked Solto is rebuilt, because PreferirPng changes which files
 		// KitPes.DoClube picks. The club, score and check state are kept per folder and put back
-		// afterwards, but only where a club had been matched.
+		// afterwards; the club and score only where a club had been matched.
 		var soltos = _linhas.Where(l => !l.Solto).ToList();
 		if (soltos.Count == 0) return;
 		var pastas = soltos.Select(l => l.Pasta).ToList();
@@ -90,7 +90,7 @@ public partial class ConversorLote : UserControl
 		foreach (var l in soltos) _linhas.Remove(l);
 		foreach (var pasta in pastas) Adicionar(pasta);
 		foreach (var l in _linhas)
-			if (feitas.TryGetValue(l.Pasta, out var f) && f.Clube != null) { l.Clube = f.Clube; l.Nota = f.Nota; l.Marcado = f.Marcado; }
+			if (feitas.TryGetValue(l.Pasta, out var f)) { if (f.Clube != null) { l.Clube = f.Clube; l.Nota = f.Nota; } l.Marcado = f.Marcado; }
 	}
 
 	private void MostrarAssinatura()
@@ -353,7 +353,7 @@ public partial class ConversorLote : UserControl
 					// a previa vai mesmo pro que ja existia: re-rodar pra revisar é o uso natural do lote
 					previas.Add(new Previa(Miniatura(destino), destino, kit.Codigo + " → " + Path.GetFileName(destino)));
 				}
-				catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException)
+				catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException or ArgumentException)
 				{
 					LogService.Registrar($"Batch: {kit.Codigo} failed: {ex}");
 					falhas.Add(kit.Codigo + ": " + ex.Message);
